@@ -128,7 +128,7 @@ namespace TRATAERRO_NET_CS
 
             lMSGEntrada = "Data :" + System.DateTime.Now.ToShortDateString() + " Hora : " + System.DateTime.Now.ToShortTimeString() + " Msg Erro - > " + CodErro + "  " + MSG;
 
-            string lCaminho = AppPath + "LogErro\\";
+            string lCaminho = AppPath + "LogErro" + System.IO.Path.DirectorySeparatorChar;
 
             if (!(System.IO.Directory.Exists(lCaminho)))
                 System.IO.Directory.CreateDirectory(lCaminho);
