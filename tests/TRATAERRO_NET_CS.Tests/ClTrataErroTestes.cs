@@ -62,4 +62,10 @@ public class ClTrataErroTestes
         Assert.Equal("OBS: Mensagem não cadastrada no banco de dados --> PK_Outra",
             new ClTrataErro(new SqlConnection(Conexao)).Main(Lanca("PRIMARY KEY constraint 'PK_Outra'."), "."));
     }
+
+    [Fact]
+    public void SemConexaoUsaStringDeConexaoDoConfig()
+    {
+        Assert.Equal("CPF já cadastrado.", new ClTrataErro().Main(Lanca("with unique index 'IX_Cliente_CPF'."), "."));
+    }
 }
