@@ -113,8 +113,9 @@ namespace SqlServerStub
             {
                 i += 1 + 2 * d[i] + 1 + 1 + 2 + 5;
                 int lBytes = BitConverter.ToUInt16(d, i);
-                lValor = lBytes == 0xFFFF ? null : Encoding.Unicode.GetString(d, i + 2, lBytes);
-                i += 2 + lBytes % 0xFFFF;
+                bool lNulo = lBytes == 0xFFFF;
+                lValor = lNulo ? null : Encoding.Unicode.GetString(d, i + 2, lBytes);
+                i += 2 + (lNulo ? 0 : lBytes);
             }
             return lValor;
         }
