@@ -20,13 +20,13 @@ namespace TRATAERRO_NET_CS
         public ClTrataErro(SqlConnection cConn)
         {
             lConn = cConn;
-            AppPath = System.AppDomain.CurrentDomain.BaseDirectory.ToString();
+            AppPath = System.AppDomain.CurrentDomain.BaseDirectory;
            
 
         }
         public ClTrataErro()
         {
-            AppPath = System.AppDomain.CurrentDomain.BaseDirectory.ToString();
+            AppPath = System.AppDomain.CurrentDomain.BaseDirectory;
 
         }
 
@@ -154,9 +154,8 @@ namespace TRATAERRO_NET_CS
             //Analise de Funcao
 
             string lMSGEntrada, lMRetorno, lNomeMensagem;
-            string texto = Erro.Message;
 
-            lMSGEntrada = FazTipo(texto);
+            lMSGEntrada = FazTipo(Erro.Message);
 
             if (lDb == true)
                 lMRetorno = Mensagem(lMSGEntrada);
@@ -181,9 +180,8 @@ namespace TRATAERRO_NET_CS
         public string Main(Exception Erro, string AppPathForm)
         {
             string lMSGEntrada, lMRetorno;
-            string texto = Erro.Message;
 
-            lMSGEntrada = FazTipo(texto);
+            lMSGEntrada = FazTipo(Erro.Message);
 
             if (lDb == true)
                 lMRetorno = Mensagem(lMSGEntrada);
