@@ -204,23 +204,23 @@ namespace TRATAERRO_NET_CS
         private string Mensagem(string NomeConstraint)
         {
             DataSet lds;
-            SqlCommand cmdprojetosel = new SqlCommand("Execute Sp_SYS_ConstrainsConsDS @NomeConstraint", lConn);
-            cmdprojetosel.Parameters.AddWithValue("@NomeConstraint", (object)NomeConstraint ?? DBNull.Value);
-            SqlDataAdapter daprojetos = new SqlDataAdapter();
-            cmdprojetosel.CommandType = CommandType.Text;
-            daprojetos.SelectCommand = cmdprojetosel;
+            SqlCommand cmdConstraintSel = new SqlCommand("Execute Sp_SYS_ConstrainsConsDS @NomeConstraint", lConn);
+            cmdConstraintSel.Parameters.AddWithValue("@NomeConstraint", (object)NomeConstraint ?? DBNull.Value);
+            SqlDataAdapter daConstraint = new SqlDataAdapter();
+            cmdConstraintSel.CommandType = CommandType.Text;
+            daConstraint.SelectCommand = cmdConstraintSel;
             lds = new DataSet("GERAL");
-            if (daprojetos.SelectCommand.Connection == null)
+            if (daConstraint.SelectCommand.Connection == null)
                 {
                     SqlConnection StringCnn = new SqlConnection();
                     StringCnn.ConnectionString = ConfigurationManager.ConnectionStrings["StringDeConexao"].ConnectionString;
                     StringCnn.Open();
-                    daprojetos.SelectCommand.Connection = StringCnn;
-                    daprojetos.Fill(lds, 0, 0, "GERAL");
+                    daConstraint.SelectCommand.Connection = StringCnn;
+                    daConstraint.Fill(lds, 0, 0, "GERAL");
                     StringCnn.Close();
                 }
                 else
-                    daprojetos.Fill(lds, 0, 0, "GERAL");
+                    daConstraint.Fill(lds, 0, 0, "GERAL");
             
 
             string Retorno;
@@ -235,8 +235,8 @@ namespace TRATAERRO_NET_CS
                 Retorno = "OBS: Mensagem não cadastrada no banco de dados --> " + NomeConstraint;
             }
 
-            cmdprojetosel.Dispose();
-            daprojetos.Dispose();
+            cmdConstraintSel.Dispose();
+            daConstraint.Dispose();
 
             return Retorno;
         }
